@@ -348,4 +348,57 @@ namespace AltaTro
             return Result.Succeeded;
         }
     }
+
+    [Transaction(TransactionMode.Manual)]
+    public class ImportCommand : BaseCommand
+    {
+        public override Result MainCommand(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            var doc = commandData.Application.ActiveUIDocument.Document;
+            if (doc.IsFamilyDocument)
+            {
+                message = "Please use a project document";
+                return Result.Cancelled;
+            }
+
+            var vm = new MainVM(new MainModel(doc));
+            var win = new MainWin() { DataContext = vm };
+            var hndl = new System.Windows.Interop.WindowInteropHelper(win);
+            hndl.Owner = commandData.Application.MainWindowHandle;
+            win.ShowDialog();
+
+            return Result.Succeeded;
+        }
+    }
+
+    /// <summary>
+    /// Opens a web page in the default browser; each ribbon link names its page.
+    /// </summary>
+    public abstract class PageCommand : BaseCommand
+    {
+        protected abstract string Url { get; }
+        public override Result MainCommand(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            CoreUtils.OpenURL(Url);
+            return Result.Succeeded;
+        }
+    }
+
+    [Transaction(TransactionMode.ReadOnly)]
+    public class MarketCommand : PageCommand
+    {
+        protected override string Url => "https://etorg.example/";
+    }
+
+    [Transaction(TransactionMode.ReadOnly)]
+    public class HelpCommand : PageCommand
+    {
+        protected override string Url => "https://ressurssenter.example/";
+    }
+
+    [Transaction(TransactionMode.ReadOnly)]
+    public class DocsCommand : PageCommand
+    {
+        protected override string Url => "https://ebyggesok.example/";
+    }
 }

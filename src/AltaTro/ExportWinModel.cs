@@ -32,10 +32,10 @@ namespace AltaTro
             var matrArr = platenummer.Split(new char[] { '-','/' });
             if (matrArr.Length == 5)
             {
-                // Parsing the first field and printing it back drops leading zeros, e.g. "0301"
-                // becomes "301", which then fails the four-digit check.
+                // The first field is only checked to be a number and kept as written, so leading
+                // zeros stay, e.g. "0301" for the four-digit check.
                 if(int.TryParse(matrArr[0], out int part1))
-                    vm.Matrikkelnummer.Part1 = part1.ToString();
+                    vm.Matrikkelnummer.Part1 = matrArr[0];
                 else vm.Matrikkelnummer.Part1 = null;
                 if (int.TryParse(matrArr[1], out int part2))
                     vm.Matrikkelnummer.Part2 = part2;
@@ -106,6 +106,51 @@ namespace AltaTro
                 if (bygsplit.Length != 2) continue;
                 data.Add(new Tuple<string, string>(bygsplit[0], bygsplit[1]));
             }
+        }
+
+        /// <summary>
+        /// Writes the window's values back where Populate read them, exports IFC with the chosen
+        /// settings (else the defaults) and the Caltetra property sets, then fixes the height
+        /// quantity. The IFC file is named after the chosen path.
+        /// </summary>
+        internal void Export(ExportWinVM vm)
+        {
+            string exportDir = Path.GetDirectoryName(vm.ExportPath);
+            string exportName = Path.GetFileNameWithoutExtension(vm.ExportPath);
+            string mappingPath = Path.Combine(Path.GetTempPath(), "Caltetra_IFC_Mapping.txt");
+            File.WriteAllText(mappingPath, AdditonalData.IFC_Mapping);
+            string settings = File.Exists(vm.SettingsPath) ? File.ReadAllText(vm.SettingsPath) : AdditonalData.DefaultExportSettings;
+            var options = new IFCExportOptions();
+            foreach (var option in JsonConvert.DeserializeObject<Dictionary<string, object>>(settings))
+                options.AddOption(option.Key, option.Value?.ToString() ?? "");
+            options.AddOption("ExportUserDefinedPsets", "true");
+            options.AddOption("ExportUserDefinedPsetsFileName", mappingPath);
+
+            using (Transaction tx = new Transaction(Doc, "Caltetra: export IFC"))
+            {
+                tx.Start();
+                CheckSharedParameters(Doc, new ParameterData[] { ParameterLookup.SiteLandTitleNumber, ParameterLookup.NK_OccupancyType,
+                    ParameterLookup.NK_BuildingID, ParameterLookup.NK_QtoBuildingHeight, ParameterLookup.NK_GrossPlannedArea,
+                    ParameterLookup.NK_NetPlannedArea, ParameterLookup.IfcLongName, ParameterLookup.NK_IsExternal,
+                    ParameterLookup.NK_LoadBearing, ParameterLookup.NK_TrueNorth });
+                ProjectInfo info = Doc.ProjectInformation;
+                info.get_Parameter(ParameterLookup.NK_OccupancyType.Id)?.Set(vm.Bygningstype);
+                info.get_Parameter(ParameterLookup.NK_GrossPlannedArea.Id)?.Set(CompUnits.ConvertToInternalFromMetersSquare(vm.BebygdAreal));
+                info.get_Parameter(ParameterLookup.SiteLandTitleNumber.Id)?.Set(vm.Matrikkelnummer.Combined);
+                info.get_Parameter(BuiltInParameter.PROJECT_ADDRESS).Set(vm.Postadresse.Combined);
+                info.get_Parameter(ParameterLookup.NK_BuildingID.Id)?.Set(vm.Bygningsnummer);
+                info.get_Parameter(ParameterLookup.NK_QtoBuildingHeight.Id)?.Set(CompUnits.ConvertToInternalFromMeters(vm.Monehoyde));
+                foreach (LevelData ld in vm.Levels)
+                {
+                    Element l = Doc.GetElement(ld.Id);
+                    l.get_Parameter(ParameterLookup.NK_GrossPlannedArea.Id)?.Set(CompUnits.ConvertToInternalFromMetersSquare(ld.Bruttoareal));
+                    l.get_Parameter(ParameterLookup.NK_NetPlannedArea.Id)?.Set(CompUnits.ConvertToInternalFromMetersSquare(ld.Bruksareal));
+                    l.get_Parameter(ParameterLookup.IfcLongName.Id)?.Set(ld.EtajseNum);
+                }
+                Doc.Export(exportDir, exportName + "_temp.ifc", options);
+                tx.Commit();
+            }
+            FixQuantities(exportDir, exportName);
         }
 
         /// <summary>

@@ -90,7 +90,7 @@ namespace AltaTro
             {
                 SetNotify(ref selectedBygData, value);
                 // Throws on null; setting the selection also copies its code into Bygningstype.
-                Bygningstype = value.Item2;
+                Bygningstype = value.Item1;
             }
         }
         private void LvlData_PropertyChanged(object sender, PropertyChangedEventArgs e)

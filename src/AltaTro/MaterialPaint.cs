@@ -55,6 +55,38 @@ namespace AltaTro
             return Result.Succeeded;
         }
     }
+    /// <summary>
+    /// Lets the user pick imported shapes and makes them editable. DeleteFacesCommand picks the
+    /// editable ones instead and deletes faces of them.
+    /// </summary>
+    [Transaction(TransactionMode.Manual)]
+    public class EditCommand : BaseCommand
+    {
+        protected virtual bool PickEditable => false;
+        protected virtual void Change(MainModel model, List<ElementId> ids) => model.MakeEditable(ids);
+        public override Result MainCommand(ExternalCommandData commandData, ref string message, ElementSet elements)
+        {
+            Document doc = commandData.Application.ActiveUIDocument.Document;
+            if (doc.IsFamilyDocument)
+            {
+                message = "Please use a project document";
+                return Result.Cancelled;
+            }
+            var model = new MainModel(doc);
+            // Null when nothing qualifies or the user cancels the pick.
+            List<ElementId> ids = model.IsolateSelect(PickEditable);
+            if (ids == null || ids.Count == 0)
+                return Result.Cancelled;
+            Change(model, ids);
+            return Result.Succeeded;
+        }
+    }
+    [Transaction(TransactionMode.Manual)]
+    public class DeleteFacesCommand : EditCommand
+    {
+        protected override bool PickEditable => true;
+        protected override void Change(MainModel model, List<ElementId> ids) => model.SelectDeleteFaces(ids);
+    }
     public class MaterialItem : Core.NotifierBase
     {
         internal ElementId Id;
