@@ -23,38 +23,28 @@ namespace Autodesk.Revit.ApplicationServices
     public class Application
     {
         private readonly Dictionary<string, DefinitionFile> sharedParameterFiles = new Dictionary<string, DefinitionFile>();
-        internal readonly List<Document> Documents = new List<Document>();
         public string VersionNumber => "2024";
         /// <summary>Revit's shortest curve, in feet.</summary>
         public double ShortCurveTolerance => 1.0 / 256;
         public string SharedParametersFilename { get; set; } = "";
 
-        private Document Open(string title, bool isFamily)
-        {
-            var doc = new Document(this, title, isFamily);
-            Documents.Add(doc);
-            return doc;
-        }
-
         public Document NewProjectDocument(string templateFileName)
         {
-            var doc = Open("Project1", false);
+            var doc = new Document(this, "Project1", false);
             doc.OpenTransactions++;
             doc.FillNewProject();
             doc.OpenTransactions--;
             return doc;
         }
 
-        public Document NewFamilyDocument(string templateFileName) => Open("Family1", true);
+        public Document NewFamilyDocument(string templateFileName) => new Document(this, "Family1", true);
 
         /// <summary>Only family files open here: a family document named after the file.</summary>
         public Document OpenDocumentFile(string fileName)
         {
             if (!File.Exists(fileName))
                 throw new FileNotFoundException("The file does not exist.", fileName);
-            var doc = Open(Path.GetFileNameWithoutExtension(fileName), true);
-            doc.PathName = fileName;
-            return doc;
+            return new Document(this, Path.GetFileNameWithoutExtension(fileName), true) { PathName = fileName };
         }
 
         /// <summary>Null when no file is set; a file set anew starts with no groups.</summary>

@@ -331,11 +331,7 @@ namespace Autodesk.Revit.DB
             return family;
         }
 
-        public bool Close(bool saveModified)
-        {
-            Application.Documents.Remove(this);
-            return true;
-        }
+        public bool Close(bool saveModified) => true;
 
         public ModelPath GetWorksharingCentralModelPath() => null;
     }

@@ -186,7 +186,7 @@ namespace Autodesk.Revit.DB
         public override GeometryElement get_Geometry(Options options)
         {
             var type = (DirectShapeType)Document.GetElement(TypeId);
-            return new GeometryElement(new[] { new GeometryInstance(new GeometryElement(type.Shape), Transform) });
+            return new GeometryElement(new[] { new GeometryInstance(new GeometryElement(type.Shape)) });
         }
     }
 
@@ -206,15 +206,8 @@ namespace Autodesk.Revit.DB
         public static void MoveElement(Document document, ElementId elementId, XYZ translation)
         {
             document.CheckModifiable();
-            switch (document.GetElement(elementId))
-            {
-                case DirectShape ds:
-                    ds.Transform = new Transform { Origin = ds.Transform.Origin + translation };
-                    break;
-                case FamilyInstance fi when fi.Location is Point p:
-                    fi.Location = new Point(p.Coord + translation);
-                    break;
-            }
+            if (document.GetElement(elementId) is DirectShape ds)
+                ds.Transform = new Transform { Origin = ds.Transform.Origin + translation };
         }
     }
 

@@ -110,8 +110,7 @@ namespace Autodesk.Revit.DB
     public class GeometryInstance : GeometryObject
     {
         private readonly GeometryElement symbolGeometry;
-        public Transform Transform { get; }
-        internal GeometryInstance(GeometryElement symbolGeometry, Transform transform) { this.symbolGeometry = symbolGeometry; Transform = transform; }
+        internal GeometryInstance(GeometryElement symbolGeometry) { this.symbolGeometry = symbolGeometry; }
         public GeometryElement GetInstanceGeometry() => symbolGeometry;
     }
 
