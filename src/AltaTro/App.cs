@@ -361,6 +361,7 @@ namespace AltaTro
                 return Result.Cancelled;
             }
 
+            ParameterLookup.PrepareParameters(doc);
             var vm = new MainVM(new MainModel(doc));
             var win = new MainWin() { DataContext = vm };
             var hndl = new System.Windows.Interop.WindowInteropHelper(win);
