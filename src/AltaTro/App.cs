@@ -264,7 +264,7 @@ namespace AltaTro
                     // Runs synchronously on Revit's main thread during Idling. Revit stays busy
                     // until the download ends, and any failure means no balloon.
                     var content = client.DownloadString(url + versionNameInfo);
-                    foreach (var l in content.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries))
+                    foreach (var l in content.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         if (l.StartsWith("revit"))
                         {

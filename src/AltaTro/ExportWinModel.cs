@@ -50,9 +50,8 @@ namespace AltaTro
                     vm.Matrikkelnummer.Part5 = part5;
                 else vm.Matrikkelnummer.Part5 = null;
             }
-            // Unlike the lookups above, this one has no null guard and assumes the address
-            // parameter exists and holds a value.
-            string address = info.get_Parameter(BuiltInParameter.PROJECT_ADDRESS).AsString();
+            // An address with no value counts as empty.
+            string address = info.get_Parameter(BuiltInParameter.PROJECT_ADDRESS)?.AsString() ?? "";
             // Only addresses with three or more space-separated words are split; shorter ones go
             // whole into the street field.
             if (address.Split(new char[] { ' ' }).Length >= 3)
@@ -227,35 +226,43 @@ namespace AltaTro
 
         /// <summary>
         /// Adds missing shared parameters by their GUID through a temporary shared parameter file,
-        /// then restores the user's own file setting.
+        /// then restores the user's own file setting and deletes the temporary file.
         /// </summary>
         internal static void CheckSharedParameters(Document doc, ParameterData[] defsToCheck)
         {
             var app = doc.Application;
             string backup = app.SharedParametersFilename;
-            app.SharedParametersFilename = Path.GetTempFileName();
+            string tmpPath = Path.GetTempFileName();
+            app.SharedParametersFilename = tmpPath;
             DefinitionFile sharedParameterFile = app.OpenSharedParameterFile();
-            DefinitionGroup group = sharedParameterFile.Groups.Create("Caltetra");
-            ExternalDefinitions definitions = group.Definitions as ExternalDefinitions;
-            BindingMap bindings = doc.ParameterBindings;
-            foreach (var def in defsToCheck)
+            try
             {
-                // Parameters already in the document are left untouched, so running this again
-                // adds nothing.
-                var found = SharedParameterElement.Lookup(doc, def.Id);
-                if (found is null)
+                DefinitionGroup group = sharedParameterFile.Groups.Create("Caltetra");
+                ExternalDefinitions definitions = group.Definitions as ExternalDefinitions;
+                BindingMap bindings = doc.ParameterBindings;
+                foreach (var def in defsToCheck)
                 {
-                    ExternalDefinition def_ext = definitions.Create(CompUnits.GetExtDef(def.Id, def.Name, def.Type)) as ExternalDefinition;
-                    CategorySet cats = new CategorySet();
-                    foreach (BuiltInCategory bic in def.Categories)
-                        cats.Insert(Category.GetCategory(doc, bic));
-                    InstanceBinding kb = new InstanceBinding(cats);
-                    BuiltInParameterGroup pg = BuiltInParameterGroup.PG_DATA;
-                    bindings.Insert(def_ext, kb, pg);
+                    // Parameters already in the document are left untouched, so running this again
+                    // adds nothing.
+                    var found = SharedParameterElement.Lookup(doc, def.Id);
+                    if (found is null)
+                    {
+                        ExternalDefinition def_ext = definitions.Create(CompUnits.GetExtDef(def.Id, def.Name, def.Type)) as ExternalDefinition;
+                        CategorySet cats = new CategorySet();
+                        foreach (BuiltInCategory bic in def.Categories)
+                            cats.Insert(Category.GetCategory(doc, bic));
+                        InstanceBinding kb = new InstanceBinding(cats);
+                        BuiltInParameterGroup pg = BuiltInParameterGroup.PG_DATA;
+                        bindings.Insert(def_ext, kb, pg);
+                    }
                 }
             }
-            sharedParameterFile.Dispose();
-            app.SharedParametersFilename = backup;
+            finally
+            {
+                sharedParameterFile.Dispose();
+                app.SharedParametersFilename = backup;
+                File.Delete(tmpPath);
+            }
         }
     }
 }

@@ -582,7 +582,16 @@ namespace AltaTro
                 // already committed.
                 PlaceCoordinatesFamily(vm);
 				if (dxfPlaceHolder != null)
-					PlacePropertyLines(dxfPlaceHolder, existingPhaseId);
+				{
+					try
+					{
+						PlacePropertyLines(dxfPlaceHolder, existingPhaseId);
+					}
+					catch (Exception e)
+					{
+						errors.Add("Eiendomsgrense: " + e.Message);
+					}
+				}
 			}
 			if (errors.Any())
 			{
@@ -705,6 +714,8 @@ namespace AltaTro
 			var structType = Autodesk.Revit.DB.Structure.StructuralType.NonStructural;
 			var baseLevel = GetBaseLevel();
 			var fam = GetFamily(Doc, "Nk_PropertyLine");
+			if (fam == null)
+				throw new FileNotFoundException("Nk_PropertyLine.rfa could not be loaded.");
 			var symbol = Doc.GetElement(fam.GetFamilySymbolIds().First()) as FamilySymbol;
 			using (Transaction tx = new Transaction(Doc, "place boundaries"))
 			{
@@ -821,7 +832,7 @@ namespace AltaTro
 				if (p.Name == "Existing")
 					return p.Id;
 			}
-			var highestPhaseId = Doc.ActiveView.CreatedPhaseId;
+			var highestPhaseId = Doc.ActiveView.get_Parameter(BuiltInParameter.VIEW_PHASE).AsElementId();
 			for (int i = 0; i < phaseCol.Size; i++)
 			{
 				var pid = phaseCol[i];

@@ -17,7 +17,7 @@ namespace Autodesk.Revit.DB
         OST_Doors, OST_Windows, OST_Levels, OST_ProjectInformation, OST_Materials, OST_Views,
     }
 
-    public enum BuiltInParameter { INVALID = -1, ALL_MODEL_TYPE_NAME, PROJECT_ADDRESS, LEVEL_IS_BUILDING_STORY, VIEW_PHASE_FILTER }
+    public enum BuiltInParameter { INVALID = -1, ALL_MODEL_TYPE_NAME, PROJECT_ADDRESS, LEVEL_IS_BUILDING_STORY, VIEW_PHASE, VIEW_PHASE_FILTER }
     public enum BuiltInParameterGroup { INVALID = -1, PG_DATA }
     public enum StorageType { None, Integer, Double, String, ElementId }
     public enum CategoryType { Model, Annotation, Internal }

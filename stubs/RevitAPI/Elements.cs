@@ -53,7 +53,7 @@ namespace Autodesk.Revit.DB
             document.Add(this, BuiltInCategory.OST_Views);
             TypeId = typeId;
             ViewType = viewType;
-            CreatedPhaseId = document.Phases.Size > 0 ? document.Phases[document.Phases.Size - 1].Id : ElementId.InvalidElementId;
+            AddParameter(BuiltInParameter.VIEW_PHASE, "Phase", StorageType.ElementId, document.Phases.Size > 0 ? document.Phases[document.Phases.Size - 1].Id : ElementId.InvalidElementId);
             AddParameter(BuiltInParameter.VIEW_PHASE_FILTER, "Phase Filter", StorageType.ElementId, ElementId.InvalidElementId);
             return (T)this;
         }

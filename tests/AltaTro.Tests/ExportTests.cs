@@ -46,6 +46,22 @@ namespace AltaTro.Tests
         }
 
         [Fact]
+        public void PopulateTakesAProjectWithoutAnAddress()
+        {
+            var doc = ProjectWithPermitData();
+            using (var tx = new Transaction(doc, "no address"))
+            {
+                tx.Start();
+                doc.ProjectInformation.get_Parameter(BuiltInParameter.PROJECT_ADDRESS).Set((string)null);
+                tx.Commit();
+            }
+            var vm = new ExportWinVM(new ExportWinModel(doc));
+
+            Assert.Equal("", vm.Postadresse.Part1);
+            Assert.Equal(2, vm.Levels.Count);
+        }
+
+        [Fact]
         public void ExportIsAllowedOnlyWithAPathAValidKommuneAndStoreyCodes()
         {
             var vm = new ExportWinVM(new ExportWinModel(ProjectWithPermitData()));

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;
 using Xunit;
@@ -31,6 +32,17 @@ namespace AltaTro.Tests
             Assert.False(building.IsChecked);
             vm.AllNone = true;
             Assert.All(building.Subtasks.Append(terrain), t => Assert.True(t.IsChecked));
+        }
+
+        [Fact]
+        public void WithoutAnExistingPhaseShapesGoToThePhaseBeforeTheViewsPhase()
+        {
+            var doc = Host.NewProject();
+            var phases = doc.Phases.Cast<Phase>().ToList();
+            phases[0].Name = "Eksisterende";
+            var getExistingPhaseId = typeof(MainModel).GetMethod("GetExistingPhaseId", BindingFlags.NonPublic | BindingFlags.Instance);
+
+            Assert.Equal(phases[0].Id, getExistingPhaseId.Invoke(new MainModel(doc), null));
         }
 
         [Fact]
