@@ -98,7 +98,7 @@ namespace AltaTro
         private void GetBuildingData(List<Tuple<string,string>> data)
         {
             string allData = AdditonalData.bygningstype.ToString();
-            var splitted = allData.Split(new string[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+            var splitted = allData.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             foreach(var str in splitted)
             {
                 var bygsplit = str.Split(new char[] { ';' });
