@@ -34,7 +34,7 @@ namespace AltaTro
         internal static string AssemblyVer = "";
         internal static Dictionary<int, Queue<Action<UIApplication>>> Tasks = new Dictionary<int, Queue<Action<UIApplication>>>()
         {
-            {-1,new Queue<Action<UIApplication>>() }
+            {CommonTasksId,new Queue<Action<UIApplication>>() }
         };
 
         internal static PaintEEHandler PaintEE;
@@ -136,7 +136,7 @@ namespace AltaTro
                 ToolTip = "Importér en zip-filpakke fra Caltetra."
             };
 
-            var opts = new PushButtonData("Market_Btn",
+            var marketO = new PushButtonData("Market_Btn",
                                                   "Last ned data",
                                                   dllPath,
                                                   typeof(MarketCommand).FullName)
@@ -166,7 +166,7 @@ namespace AltaTro
             // one clicked.
             caltetraPulldown.IsSynchronizedWithCurrentItem = false;
             caltetraPulldown.AddPushButton(imptO);
-            caltetraPulldown.AddPushButton(opts);
+            caltetraPulldown.AddPushButton(marketO);
             caltetraPulldown.AddPushButton(hlpO);
             normPan.AddSeparator();
 
