@@ -26,10 +26,10 @@ namespace AltaTro
             ProjectInfo info = Doc.ProjectInformation;
             vm.Bygningstype = info.get_Parameter(ParameterLookup.NK_OccupancyType.Id)?.AsString()??"";
             vm.BebygdAreal = CompUnits.ConvertFromInternalToMetersSquare(info.get_Parameter(ParameterLookup.NK_GrossPlannedArea.Id)?.AsDouble() ?? 0);
-            string platenummer = info.get_Parameter(ParameterLookup.SiteLandTitleNumber.Id)?.AsString()??"";
+            string matrikkelnummer = info.get_Parameter(ParameterLookup.SiteLandTitleNumber.Id)?.AsString()??"";
             // The land title number is split on both '-' and '/', so "1234-5/6/7/8" yields five
             // fields; any other count leaves the view model defaults unchanged.
-            var matrArr = platenummer.Split(new char[] { '-','/' });
+            var matrArr = matrikkelnummer.Split(new char[] { '-','/' });
             if (matrArr.Length == 5)
             {
                 // The first field is only checked to be a number and kept as written, so leading

@@ -832,14 +832,14 @@ namespace AltaTro
 				if (p.Name == "Existing")
 					return p.Id;
 			}
-			var highestPhaseId = Doc.ActiveView.get_Parameter(BuiltInParameter.VIEW_PHASE).AsElementId();
+			var viewPhaseId = Doc.ActiveView.get_Parameter(BuiltInParameter.VIEW_PHASE).AsElementId();
 			for (int i = 0; i < phaseCol.Size; i++)
 			{
-				var pid = phaseCol[i];
-				if (pid.Id == highestPhaseId)
+				var phase = phaseCol[i];
+				if (phase.Id == viewPhaseId)
 				{
 					if (i == 0)
-						return pid.Id;
+						return phase.Id;
 					return phaseCol[i - 1].Id;
 				}
 			}
@@ -1090,19 +1090,19 @@ namespace AltaTro
 			//Some vertices are clustered extremely close to each other and Revit will interpret them as identical.
 			//If we feed Revit a set of vertices that includes some like that, it will throw an 'invalid input' exception.
 			//We need to find out which points are too close to each other and clump them into a single point
-			var dbMarker = new Dictionary<string, List<XYZ>>();
+			var pointsByCell = new Dictionary<string, List<XYZ>>();
 			foreach (var v in meshVertices)
 			{
 				var k = $"{v.X:f0} {v.Y:f0} {v.Z:f0}";
-				if (!dbMarker.TryGetValue(k, out var list))
+				if (!pointsByCell.TryGetValue(k, out var list))
 				{
 					list = new List<XYZ>();
-					dbMarker[k] = list;
+					pointsByCell[k] = list;
 				}
 				list.Add(v);
 			}
 			var newVerts = new List<XYZ>();
-			foreach (var v in dbMarker.Values)
+			foreach (var v in pointsByCell.Values)
 			{
 				if (v.Count == 1)
 					newVerts.Add(v[0]);
