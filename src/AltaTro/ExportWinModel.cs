@@ -252,8 +252,7 @@ namespace AltaTro
                         foreach (BuiltInCategory bic in def.Categories)
                             cats.Insert(Category.GetCategory(doc, bic));
                         InstanceBinding kb = new InstanceBinding(cats);
-                        BuiltInParameterGroup pg = BuiltInParameterGroup.PG_DATA;
-                        bindings.Insert(def_ext, kb, pg);
+                        bindings.Insert(def_ext, kb, BuiltInParameterGroup.PG_DATA);
                     }
                 }
             }

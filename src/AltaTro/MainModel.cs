@@ -433,9 +433,8 @@ namespace AltaTro
 				materials.Add(new DisplayElem(e));
 			materials.Sort((a, b) => a.Name.CompareTo(b.Name));
 			var categories = new List<DisplayElem>();
-            foreach (var item in Doc.Settings.Categories)
+            foreach (Category c in Doc.Settings.Categories)
             {
-				var c = item as Category;
 				if (DirectShape.IsValidCategoryId(c.Id, Doc))
 				    categories.Add(new DisplayElem(c.Name, c.Id));
             }
@@ -1131,8 +1130,7 @@ namespace AltaTro
 			{
 				if (o is Mesh m)
 					meshes.Add(m);
-				Solid s;
-				if (extractSolids && (s = o as Solid) != null && s.SurfaceArea > 0)
+				if (extractSolids && o is Solid s && s.SurfaceArea > 0)
                 {
 					foreach (Face f in s.Faces)
 						meshes.Add(f.Triangulate(0));
@@ -1375,8 +1373,7 @@ namespace AltaTro
         {
             var col = new FilteredElementCollector(Doc).OfClass(typeof(Family));
 			var fam = col.Cast<Family>().FirstOrDefault(f => f.Name == famName);
-			var headfam = Doc.GetElement(fam.GetFamilySymbolIds().First()) as FamilySymbol;
-			return headfam; 
+			return Doc.GetElement(fam.GetFamilySymbolIds().First()) as FamilySymbol;
 
         }
         /// <summary>
@@ -1494,8 +1491,7 @@ namespace AltaTro
                 if (!merged)
                     grp2.Add(nextGrp);
             }
-            var c = grp2.Count;
-            if (c < grpLen)
+            if (grp2.Count < grpLen)
             {
                 groups = grp2;
                 return true;
@@ -1573,8 +1569,7 @@ namespace AltaTro
 			builder.Fallback = TessellatedShapeBuilderFallback.Mesh;
 			builder.Build();
 			var result = builder.GetBuildResult();
-			var shapes = result.GetGeometricalObjects();
-			return shapes;
+			return result.GetGeometricalObjects();
 		}
 
 		/// <summary>
